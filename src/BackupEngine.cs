@@ -21,11 +21,11 @@ namespace DBBackupManager
         /// <summary>
         /// Splits FilePatterns on ';' or ',' and trims each part; e.g. "*.mdf; *.ldf,,*.bak" gives
         /// {*.mdf, *.ldf, *.bak}. Blank text means all files, while text made only of separators
-        /// and spaces gives an empty array and so no files.
+        /// and spaces gives an empty array and so no files. The sync reads SyncFilters the same way.
         /// </summary>
-        static string[] Patterns()
+        internal static string[] Patterns(string key = "FilePatterns")
         {
-            string p = Config.Get("FilePatterns");
+            string p = Config.Get(key);
             if (string.IsNullOrWhiteSpace(p)) return new string[] { "*" };
             string[] parts = p.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
             return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(
@@ -255,7 +255,7 @@ namespace DBBackupManager
             return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(all, p => SafeWriteTime(p)));
         }
 
-        static DateTime SafeWriteTime(string p)
+        internal static DateTime SafeWriteTime(string p)
         {
             // Picks the file or folder timestamp as appropriate. On error it returns
             // DateTime.MinValue, which also makes the entry older than any cutoff in

@@ -104,6 +104,8 @@ namespace DBBackupManager
             host.Dock = DockStyle.Fill;
             host.AutoScroll = true;
             Controls.Add(host);
+            // Docked last, so the body fills what the menu leaves instead of sliding under it.
+            host.BringToFront();
             // BuildBody ends with LoadToUi, which selects the stored schedule type. ApplyLanguage
             // then refills the combo with translated labels, and PopulateFreq keeps that selected
             // index.
