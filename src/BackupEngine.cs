@@ -23,7 +23,7 @@ namespace DBBackupManager
         /// {*.mdf, *.ldf, *.bak}. Blank text means all files, while text made only of separators
         /// and spaces gives an empty array and so no files. The sync reads SyncFilters the same way.
         /// </summary>
-        internal static string[] Patterns(string key = "FilePatterns")
+        public static string[] Patterns(string key = "FilePatterns")
         {
             string p = Config.Get(key);
             if (string.IsNullOrWhiteSpace(p)) return new string[] { "*" };
@@ -255,7 +255,7 @@ namespace DBBackupManager
             return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(all, p => SafeWriteTime(p)));
         }
 
-        internal static DateTime SafeWriteTime(string p)
+        public static DateTime SafeWriteTime(string p)
         {
             // Picks the file or folder timestamp as appropriate. On error it returns
             // DateTime.MinValue, which also makes the entry older than any cutoff in

@@ -45,7 +45,10 @@ namespace DBBackupManager
         public void Upload(string localPath, string remoteName)
         {
             HttpWebRequest r = Req(url + Uri.EscapeDataString(remoteName), "PUT");
+            // Streamed, not held in memory: EnsureDir has already passed the login, so the
+            // credentials go with this request from the start.
             r.ContentLength = new FileInfo(localPath).Length;
+            r.AllowWriteStreamBuffering = false;
             using (Stream s = r.GetRequestStream())
             using (FileStream f = File.OpenRead(localPath))
                 f.CopyTo(s);

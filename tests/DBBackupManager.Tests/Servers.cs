@@ -50,7 +50,9 @@ namespace DBBackupManager.Tests
 
         public void Dispose()
         {
-            foreach (Process p in running) { try { p.Kill(); } catch { } }
+            foreach (Process p in running) { try { p.Kill(); p.WaitForExit(); } catch { } }
+            Directory.Delete(FtpRoot, true);
+            Directory.Delete(DavRoot, true);
         }
     }
 }

@@ -1,6 +1,7 @@
 /*
  * Shared set-up for the tests: a temporary folder per test, the settings reset to their defaults
  * and saved with the given values (RunBackup reloads config.ini), and the log lines of a run.
+ * The folder is removed after each test.
  * Tests run one at a time, since the settings are static.
  */
 using System;
@@ -12,12 +13,14 @@ using Xunit;
 
 namespace DBBackupManager.Tests
 {
-    public abstract class TestBase
+    public abstract class TestBase : IDisposable
     {
         protected readonly string Root = Path.Combine(Path.GetTempPath(), "vb_test_" + Guid.NewGuid().ToString("N"));
         protected readonly List<string> Lines = new List<string>();
 
         protected void Log(string m) { Lines.Add(m); }
+
+        public void Dispose() { if (Directory.Exists(Root)) Directory.Delete(Root, true); }
 
         protected string Dir(string name) { string d = Path.Combine(Root, name); Directory.CreateDirectory(d); return d; }
 
