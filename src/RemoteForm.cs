@@ -23,7 +23,7 @@ namespace DBBackupManager
 
         public RemoteForm()
         {
-            Text = Lang.S("r_title");
+            Text = Lang.S("title_remote");
             Width = 560; Height = 420;
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -31,21 +31,21 @@ namespace DBBackupManager
             Font = new Font("Segoe UI", 9F);
             Icon = Ico.App();
 
-            cEnabled.Text = Lang.S("r_enabled"); cEnabled.SetBounds(12, 12, 520, 24);
+            cEnabled.Text = Lang.S("c_remote"); cEnabled.SetBounds(12, 12, 520, 24);
             Controls.Add(cEnabled);
             int y = 46;
             cbType.DropDownStyle = ComboBoxStyle.DropDownList;
             cbType.Items.AddRange(new object[] { "FTP", "WebDAV" });
-            Row("r_type", cbType, ref y);
-            Row("r_host", tHost, ref y);
+            Row("l_rtype", cbType, ref y);
+            Row("l_rhost", tHost, ref y);
             nPort.Minimum = 1; nPort.Maximum = 65535;
-            Row("r_port", nPort, ref y);
-            Row("r_user", tUser, ref y);
+            Row("l_rport", nPort, ref y);
+            Row("l_ruser", tUser, ref y);
             tPass.UseSystemPasswordChar = true;
-            Row("r_pass", tPass, ref y);
-            Row("r_dir", tDir, ref y);
-            Row("r_url", tUrl, ref y);
-            cSecure.Text = Lang.S("r_secure"); cSecure.SetBounds(12, y, 520, 24);
+            Row("l_rpass", tPass, ref y);
+            Row("l_rdir", tDir, ref y);
+            Row("l_rurl", tUrl, ref y);
+            cSecure.Text = Lang.S("c_rsecure"); cSecure.SetBounds(12, y, 520, 24);
             Controls.Add(cSecure);
 
             Button save = new Button { Left = 12, Top = y + 36, Width = 130, Height = 34 };

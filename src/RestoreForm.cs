@@ -24,7 +24,7 @@ namespace DBBackupManager
 
         public RestoreForm()
         {
-            Text = Lang.S("rs_title");
+            Text = Lang.S("title_restore");
             Width = 720; Height = 540;
             StartPosition = FormStartPosition.CenterParent;
             Font = new Font("Segoe UI", 9F);
@@ -39,10 +39,10 @@ namespace DBBackupManager
             foreach (string p in copies)
                 lbCopies.Items.Add(BackupEngine.SafeWriteTime(p).ToString("yyyy-MM-dd HH:mm:ss") + "   " + Path.GetFileName(p) + "   (" + Path.GetDirectoryName(p) + ")");
 
-            Label lCopies = new Label { Left = 12, Top = 12, Width = 680, Text = Lang.S("rs_copies") };
+            Label lCopies = new Label { Left = 12, Top = 12, Width = 680, Text = Lang.S("l_copies") };
             lbCopies.SetBounds(12, 32, 680, 180);
             lbCopies.HorizontalScrollbar = true;
-            Label lTarget = new Label { Left = 12, Top = 222, Width = 680, Text = Lang.S("rs_target") };
+            Label lTarget = new Label { Left = 12, Top = 222, Width = 680, Text = Lang.S("l_target") };
             tTarget.SetBounds(12, 242, 576, 24);
             tTarget.Text = Config.Get("SourcePath");
             Button browse = new Button { Left = 596, Top = 240, Width = 96, Height = 26 };
@@ -55,7 +55,7 @@ namespace DBBackupManager
             };
             Button go = new Button { Left = 12, Top = 280, Width = 200, Height = 34 };
             Theme.StyleButton(go);
-            go.Text = Lang.S("rs_go");
+            go.Text = Lang.S("b_restore_go");
             go.Click += (s, e) => RestoreSelected();
             Label lJournal = new Label { Left = 12, Top = 326, Width = 200, Text = Lang.S("l_journal") };
             tLog.SetBounds(12, 346, 680, 140);
@@ -67,7 +67,7 @@ namespace DBBackupManager
         private void RestoreSelected()
         {
             string target = tTarget.Text.Trim();
-            if (lbCopies.SelectedIndex < 0 || target.Length == 0) { MessageBox.Show(Lang.S("rs_none")); return; }
+            if (lbCopies.SelectedIndex < 0 || target.Length == 0) { MessageBox.Show(Lang.S("msg_no_copy")); return; }
             string copy = copies[lbCopies.SelectedIndex];
             // Runs off the UI thread, as BackupNow runs its backup.
             Thread t = new Thread(() =>

@@ -41,20 +41,20 @@ namespace DBBackupManager
             Icon = Ico.App();
 
             int y = 12;
-            PathRow("s_left", tLeft, ref y);
-            PathRow("s_right", tRight, ref y);
+            PathRow("l_sleft", tLeft, ref y);
+            PathRow("l_sright", tRight, ref y);
             cbMode.DropDownStyle = ComboBoxStyle.DropDownList;
-            cbMode.Items.AddRange(new object[] { Lang.S("s_twoway"), Lang.S("s_mirror") });
+            cbMode.Items.AddRange(new object[] { Lang.S("mode_twoway"), Lang.S("mode_mirror") });
             cbConflict.DropDownStyle = ComboBoxStyle.DropDownList;
-            cbConflict.Items.AddRange(new object[] { Lang.S("s_newer"), Lang.S("s_leftwins"), Lang.S("s_rightwins") });
-            Label lMode = new Label { Left = 12, Top = y + 4, Width = 80, Text = Lang.S("s_mode") };
+            cbConflict.Items.AddRange(new object[] { Lang.S("conf_newer"), Lang.S("conf_left"), Lang.S("conf_right") });
+            Label lMode = new Label { Left = 12, Top = y + 4, Width = 80, Text = Lang.S("l_smode") };
             cbMode.SetBounds(96, y, 220, 24);
-            Label lConflict = new Label { Left = 336, Top = y + 4, Width = 80, Text = Lang.S("s_conflict") };
+            Label lConflict = new Label { Left = 336, Top = y + 4, Width = 80, Text = Lang.S("l_sconflict") };
             cbConflict.SetBounds(420, y, 220, 24);
             y += 34;
-            cVersioning.Text = Lang.S("s_versioning"); cVersioning.SetBounds(12, y, 600, 24);
+            cVersioning.Text = Lang.S("c_versioning"); cVersioning.SetBounds(12, y, 600, 24);
             y += 30;
-            Label lFilters = new Label { Left = 12, Top = y + 4, Width = 330, Text = Lang.S("s_filters") };
+            Label lFilters = new Label { Left = 12, Top = y + 4, Width = 330, Text = Lang.S("l_sfilters") };
             tFilters.SetBounds(346, y, 346, 24);
             y += 32;
             cRealtime.Text = Lang.S("m_sync_rt"); cRealtime.SetBounds(12, y, 600, 24);
