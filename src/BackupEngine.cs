@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 
 namespace DBBackupManager
 {
@@ -118,90 +119,95 @@ namespace DBBackupManager
                     // ZipArchiveMode.Create needs a file that does not exist yet.
                     string tmp = Path.Combine(Path.GetTempPath(), stamp + ".zip");
                     if (File.Exists(tmp)) File.Delete(tmp);
-                    log("Compression en cours...");
-                    using (ZipArchive za = ZipFile.Open(tmp, ZipArchiveMode.Create))
-                    {
-                        foreach (string f in files)
-                        {
-                            // Entry names are relative to source, so restore rebuilds the same
-                            // tree. A file that cannot be read, such as a locked one, is logged
-                            // and left out while the rest are still zipped.
-                            string rel = f.Substring(source.Length).TrimStart('\\', '/');
-                            try { za.CreateEntryFromFile(f, rel, CompressionLevel.Optimal); }
-                            catch (Exception ex) { log("  ! Ignore: " + rel + " -> " + ex.Message); }
-                        }
-                    }
-
-                    // --- Chiffrement AES-256 (optionnel) ---
-                    bool encrypt = Config.GetBool("Encrypt");
-                    // Read even when encryption is off; only Encrypt together with a non-empty
-                    // result turns encryption on.
-                    string encPass = Sec.Unprotect(Config.Get("EncryptPassEnc"));
                     string artifact = tmp;               // fichier final a copier/stocker
-                    string artifactName = stamp + ".zip";
-                    // Encrypted output goes to a sibling file and is stored with the .zip.enc
-                    // name, which is how Restore decides to decrypt.
-                    if (encrypt && !string.IsNullOrEmpty(encPass))
+                    try
                     {
-                        string encFile = tmp + ".enc";
-                        Crypto.EncryptFile(tmp, encFile, encPass);
-                        artifact = encFile;
-                        artifactName = stamp + ".zip.enc";
-                        log("Chiffrement AES-256 applique.");
-                    }
-                    else if (encrypt)
-                    {
-                        // Encrypt with an empty passphrase still succeeds, but stores a plain
-                        // .zip.
-                        log("(info) Chiffrement demande mais passphrase vide -> non chiffre.");
-                    }
-
-                    // --- Empreinte SHA-256 (integrite) ---
-                    bool checksum = Config.GetBool("Checksum");
-                    // The fingerprint is taken from the final artifact, the encrypted file when
-                    // encryption applied, which is the same file Restore hashes.
-                    string sha = checksum ? Crypto.Sha256(artifact) : null;
-                    if (checksum) log("SHA-256: " + sha.Substring(0, 16) + "...");
-
-                    // Integer division by 1048576 truncates to whole mebibytes; e.g. a 2.9 MiB
-                    // file is logged as 2.
-                    long sizeMb = new FileInfo(artifact).Length / 1048576;
-                    // Copies the artifact into one destination folder, overwriting any existing
-                    // copy. It also writes a sidecar named after the artifact plus .sha256,
-                    // holding the hash, two spaces and the file name; Restore reads the text
-                    // before the first space.
-                    Action<string> copyTo = dstDir =>
-                    {
-                        string dest = Path.Combine(dstDir, artifactName);
-                        File.Copy(artifact, dest, true);
-                        if (checksum) File.WriteAllText(dest + ".sha256", sha + "  " + artifactName);
-                    };
-
-                    if (!string.IsNullOrWhiteSpace(nas)) { copyTo(nas); log("Copie NAS: " + Path.Combine(nas, artifactName) + " (" + sizeMb + " Mo)"); }
-                    if (localCopy && !string.IsNullOrWhiteSpace(local)) { copyTo(local); log("Copie locale: " + Path.Combine(local, artifactName)); }
-
-                    // --- Destination distante (FTP / WebDAV) ---
-                    if (remote)
-                    {
-                        try
+                        log("Compression en cours...");
+                        using (ZipArchive za = ZipFile.Open(tmp, ZipArchiveMode.Create))
                         {
-                            // Remote errors are caught here, so they are logged without failing
-                            // the run; the NAS and local copies already made stay in place.
-                            IRemoteConnector rc = RemoteFactory.From();
-                            log("Envoi distant (" + Config.Get("RemoteType") + ")...");
-                            rc.EnsureDir();
-                            rc.Upload(artifact, artifactName);
-                            log("Upload distant OK: " + artifactName + " (" + sizeMb + " Mo)");
-                            // Remote retention reuses the NAS day and copy limits.
-                            RemoteFactory.Retention(rc, prefix, Config.GetInt("RetentionDaysNas"), Config.GetInt("MaxCopiesNas"), log);
+                            foreach (string f in files)
+                            {
+                                // Entry names are relative to source, so restore rebuilds the same
+                                // tree. A file that cannot be read, such as a locked one, is logged
+                                // and left out while the rest are still zipped.
+                                string rel = f.Substring(source.Length).TrimStart('\\', '/');
+                                try { za.CreateEntryFromFile(f, rel, CompressionLevel.Optimal); }
+                                catch (Exception ex) { log("  ! Ignore: " + rel + " -> " + ex.Message); }
+                            }
                         }
-                        catch (Exception ex) { log("ERREUR distant: " + ex.Message); }
-                    }
 
-                    // Removes the plain zip and, when it differs, the encrypted file from the temp
-                    // folder, ignoring any delete errors.
-                    try { File.Delete(tmp); } catch { }
-                    if (artifact != tmp) { try { File.Delete(artifact); } catch { } }
+                        // --- Chiffrement AES-256 (optionnel) ---
+                        bool encrypt = Config.GetBool("Encrypt");
+                        // Read even when encryption is off; only Encrypt together with a non-empty
+                        // result turns encryption on.
+                        string encPass = Sec.Unprotect(Config.Get("EncryptPassEnc"));
+                        string artifactName = stamp + ".zip";
+                        // Encrypted output goes to a sibling file and is stored with the .zip.enc
+                        // name, which is how Restore decides to decrypt.
+                        if (encrypt && !string.IsNullOrEmpty(encPass))
+                        {
+                            string encFile = tmp + ".enc";
+                            artifact = encFile;
+                            Crypto.EncryptFile(tmp, encFile, encPass);
+                            artifactName = stamp + ".zip.enc";
+                            log("Chiffrement AES-256 applique.");
+                        }
+                        else if (encrypt)
+                        {
+                            // Encrypt with an empty passphrase still succeeds, but stores a plain
+                            // .zip.
+                            log("(info) Chiffrement demande mais passphrase vide -> non chiffre.");
+                        }
+
+                        // --- Empreinte SHA-256 (integrite) ---
+                        bool checksum = Config.GetBool("Checksum");
+                        // The fingerprint is taken from the final artifact, the encrypted file when
+                        // encryption applied, which is the same file Restore hashes.
+                        string sha = checksum ? Crypto.Sha256(artifact) : null;
+                        if (checksum) log("SHA-256: " + sha.Substring(0, 16) + "...");
+
+                        // Integer division by 1048576 truncates to whole mebibytes; e.g. a 2.9 MiB
+                        // file is logged as 2.
+                        long sizeMb = new FileInfo(artifact).Length / 1048576;
+                        // Copies the artifact into one destination folder, overwriting any existing
+                        // copy. It also writes a sidecar named after the artifact plus .sha256,
+                        // holding the hash, two spaces and the file name; Restore reads the text
+                        // before the first space.
+                        Action<string> copyTo = dstDir =>
+                        {
+                            string dest = Path.Combine(dstDir, artifactName);
+                            File.Copy(artifact, dest, true);
+                            if (checksum) File.WriteAllText(dest + ".sha256", sha + "  " + artifactName);
+                        };
+
+                        if (!string.IsNullOrWhiteSpace(nas)) { copyTo(nas); log("Copie NAS: " + Path.Combine(nas, artifactName) + " (" + sizeMb + " Mo)"); }
+                        if (localCopy && !string.IsNullOrWhiteSpace(local)) { copyTo(local); log("Copie locale: " + Path.Combine(local, artifactName)); }
+
+                        // --- Destination distante (FTP / WebDAV) ---
+                        if (remote)
+                        {
+                            try
+                            {
+                                // Remote errors are caught here, so they are logged without failing
+                                // the run; the NAS and local copies already made stay in place.
+                                IRemoteConnector rc = RemoteFactory.From();
+                                log("Envoi distant (" + Config.Get("RemoteType") + ")...");
+                                rc.EnsureDir();
+                                rc.Upload(artifact, artifactName);
+                                log("Upload distant OK: " + artifactName + " (" + sizeMb + " Mo)");
+                                // Remote retention reuses the NAS day and copy limits.
+                                RemoteFactory.Retention(rc, prefix, Config.GetInt("RetentionDaysNas"), Config.GetInt("MaxCopiesNas"), log);
+                            }
+                            catch (Exception ex) { log("ERREUR distant: " + ex.Message); }
+                        }
+                    }
+                    finally
+                    {
+                        // Removes the plain zip and, when it differs, the encrypted file from the
+                        // temp folder, even when the run fails, ignoring any delete errors.
+                        try { File.Delete(tmp); } catch { }
+                        if (artifact != tmp) { try { File.Delete(artifact); } catch { } }
+                    }
                 }
                 else
                 {
@@ -216,7 +222,7 @@ namespace DBBackupManager
                     if (localCopy && !string.IsNullOrWhiteSpace(local))
                     {
                         string dest = Path.Combine(local, stamp);
-                        foreach (string f in files) { try { CopyTree(source, f, dest); } catch { } }
+                        foreach (string f in files) { try { CopyTree(source, f, dest); } catch (Exception ex) { log("  ! Ignore: " + f + " -> " + ex.Message); } }
                         log("Copie locale (dossier): " + dest);
                     }
                     // Remote upload happens only in zip mode; in folder mode it is only reported.
@@ -250,6 +256,10 @@ namespace DBBackupManager
             // The second search adds encrypted copies, and the third adds folder-mode copies.
             foreach (string f in Directory.GetFiles(root, prefix + "_*.zip.enc")) all.Add(f);
             foreach (string d in Directory.GetDirectories(root, prefix + "_*")) all.Add(d);
+            // Only names of the form prefix_yyyyMMdd_HHmmss are kept, so the copies of a longer
+            // prefix such as DB_OLD are not taken for copies of DB.
+            Regex own = new Regex("^" + Regex.Escape(prefix) + @"_\d{8}_\d{6}(\.zip|\.zip\.enc)?$", RegexOptions.IgnoreCase);
+            all.RemoveAll(p => !own.IsMatch(Path.GetFileName(p)));
             // Sorted by last write time, newest first; an entry whose time cannot be read sorts
             // last.
             return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(all, p => SafeWriteTime(p)));
@@ -358,21 +368,26 @@ namespace DBBackupManager
                     string tmp = Path.Combine(Path.GetTempPath(), "lds_restore_" + Guid.NewGuid().ToString("N") + ".zip");
                     if (!Crypto.DecryptFile(backupPath, tmp, pass)) { log("ERREUR: dechiffrement echoue (mauvaise passphrase ?)."); return false; }
                     log("Dechiffrement AES-256 OK.");
-                    using (ZipArchive za = ZipFile.OpenRead(tmp))
+                    // The decrypted zip is deleted even when the extraction fails, so no plain
+                    // copy stays in the temp folder.
+                    try
                     {
-                        foreach (ZipArchiveEntry entry in za.Entries)
+                        using (ZipArchive za = ZipFile.OpenRead(tmp))
                         {
-                            // Entries with an empty Name are folder entries and are skipped;
-                            // folders are created from the file paths instead.
-                            if (string.IsNullOrEmpty(entry.Name)) continue;
-                            string target = EntryTarget(targetDir, entry.FullName);
-                            if (target == null) { log("  ! Ignore: " + entry.FullName + " -> chemin hors de la cible"); continue; }
-                            Directory.CreateDirectory(Path.GetDirectoryName(target));
-                            // Overwrites existing files in the target.
-                            entry.ExtractToFile(target, true);
+                            foreach (ZipArchiveEntry entry in za.Entries)
+                            {
+                                // Entries with an empty Name are folder entries and are skipped;
+                                // folders are created from the file paths instead.
+                                if (string.IsNullOrEmpty(entry.Name)) continue;
+                                string target = EntryTarget(targetDir, entry.FullName);
+                                if (target == null) { log("  ! Ignore: " + entry.FullName + " -> chemin hors de la cible"); continue; }
+                                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                                // Overwrites existing files in the target.
+                                entry.ExtractToFile(target, true);
+                            }
                         }
                     }
-                    try { File.Delete(tmp); } catch { }
+                    finally { try { File.Delete(tmp); } catch { } }
                     log("Restauration (dechiffree) terminee.");
                 }
                 else if (File.Exists(backupPath) && backupPath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))

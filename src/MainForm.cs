@@ -544,8 +544,9 @@ namespace DBBackupManager
         {
             // BackupNow passes Log to the backup engine on a worker thread, so calls can come from
             // off the UI thread. They are re-posted with BeginInvoke, which returns without
-            // waiting, so the append and Logger.Write both run on the UI thread.
-            if (tLog.InvokeRequired) { tLog.BeginInvoke((Action)(() => Log(m))); return; }
+            // waiting, so the append and Logger.Write both run on the UI thread. Once the window is
+            // closed, the line still goes to the log file.
+            if (tLog.InvokeRequired) { try { tLog.BeginInvoke((Action)(() => Log(m))); } catch (InvalidOperationException) { Logger.Write(m); } return; }
             tLog.AppendText(m + Environment.NewLine);
             Logger.Write(m);
         }

@@ -35,6 +35,10 @@ namespace DBBackupManager.Tests
             Assert.True(File.Exists(copy + ".sha256"));
             Assert.True(BackupEngine.Restore(copy, Path.Combine(Root, "ok"), Log));
             AssertSameFiles(src, Path.Combine(Root, "ok"));
+            // An extraction that fails leaves no decrypted zip behind in the temp folder.
+            Directory.CreateDirectory(Path.Combine(Root, "occupee", "base.mdf"));
+            Assert.False(BackupEngine.Restore(copy, Path.Combine(Root, "occupee"), Log));
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "lds_restore_*"));
 
             Config.Set("EncryptPassEnc", Sec.Protect("autre phrase"));
             Assert.False(BackupEngine.Restore(copy, Path.Combine(Root, "mauvaise"), Log));
@@ -84,6 +88,7 @@ namespace DBBackupManager.Tests
             string aged = old(nas, "DB_20200101_000000.zip", 40 * 24);
             File.WriteAllText(aged + ".sha256", "x");
             string recent = old(nas, "DB_20261201_010000.zip", 1);
+            string otherPrefix = old(nas, "DB_OLD_20200101_000000.zip", 40 * 24);
             old(local, "DB_20200101_000000.zip", 40 * 24);
             old(local, "DB_20261201_020000.zip", 2);
             string newest = old(local, "DB_20261201_010000.zip", 1);
@@ -91,7 +96,7 @@ namespace DBBackupManager.Tests
                 "LocalCopyEnabled", "true", "LocalCopyPath", local, "RetentionDaysLocal", "0", "MaxCopiesLocal", "2");
             Assert.True(BackupEngine.RunBackup(Log));
             Assert.False(File.Exists(aged) || File.Exists(aged + ".sha256"));
-            Assert.True(File.Exists(recent));
+            Assert.True(File.Exists(recent) && File.Exists(otherPrefix));
             Assert.Equal(2, BackupEngine.ListBackups(local, "DB").Count);
             Assert.True(File.Exists(newest));
         }
