@@ -258,7 +258,7 @@ namespace DBBackupManager
             foreach (string d in Directory.GetDirectories(root, prefix + "_*")) all.Add(d);
             // Only names of the form prefix_yyyyMMdd_HHmmss are kept, so the copies of a longer
             // prefix such as DB_OLD are not taken for copies of DB.
-            Regex own = new Regex("^" + Regex.Escape(prefix) + @"_\d{8}_\d{6}(\.zip|\.zip\.enc)?$", RegexOptions.IgnoreCase);
+            Regex own = new Regex("^" + Regex.Escape(prefix) + @"_\d{8}_\d{6}(\.zip(\.enc)?)?$", RegexOptions.IgnoreCase);
             all.RemoveAll(p => !own.IsMatch(Path.GetFileName(p)));
             // Sorted by last write time, newest first; an entry whose time cannot be read sorts
             // last.
