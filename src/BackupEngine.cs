@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace DBBackupManager
@@ -29,8 +30,7 @@ namespace DBBackupManager
             string p = Config.Get(key);
             if (string.IsNullOrWhiteSpace(p)) return new string[] { "*" };
             string[] parts = p.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.Select(parts, x => x.Trim()), x => x.Length > 0));
+            return parts.Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
         }
 
         /// <summary>
@@ -262,7 +262,7 @@ namespace DBBackupManager
             all.RemoveAll(p => !own.IsMatch(Path.GetFileName(p)));
             // Sorted by last write time, newest first; an entry whose time cannot be read sorts
             // last.
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(all, p => SafeWriteTime(p)));
+            return all.OrderByDescending(p => SafeWriteTime(p)).ToList();
         }
 
         public static DateTime SafeWriteTime(string p)
