@@ -14,8 +14,6 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using System.ComponentModel;
-using System.Security.Cryptography;
 
 namespace DBBackupManager
 {
