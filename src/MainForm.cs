@@ -249,18 +249,18 @@ namespace DBBackupManager
 
             // ----- Conservation -----
             GroupBox g4 = MakeGroup("g4", ref y, 96);
-            Control l3 = Tr(new Label { Left = 12, Top = 26, Width = 140 }, "l_ret_nas");
+            Control lRetNas = Tr(new Label { Left = 12, Top = 26, Width = 140 }, "l_ret_nas");
             // Minimum is left at its default of 0, so zero is accepted for both days and copy
             // counts.
             nRetDaysNas.SetBounds(156, 24, 70, 24); nRetDaysNas.Maximum = 3650;
-            Control l4 = Tr(new Label { Left = 236, Top = 26, Width = 70 }, "l_maxcopies");
+            Control lMaxNas = Tr(new Label { Left = 236, Top = 26, Width = 70 }, "l_maxcopies");
             nMaxNas.SetBounds(310, 24, 70, 24); nMaxNas.Maximum = 9999;
-            Control l5 = Tr(new Label { Left = 400, Top = 26, Width = 150 }, "l_ret_loc");
+            Control lRetLoc = Tr(new Label { Left = 400, Top = 26, Width = 150 }, "l_ret_loc");
             nRetDaysLoc.SetBounds(556, 24, 70, 24); nRetDaysLoc.Maximum = 3650;
-            Control l6 = Tr(new Label { Left = 632, Top = 26, Width = 30 }, "l_max");
+            Control lMaxLoc = Tr(new Label { Left = 632, Top = 26, Width = 30 }, "l_max");
             nMaxLoc.SetBounds(664, 24, 64, 24); nMaxLoc.Maximum = 9999;
-            Control l7 = Tr(new Label { Left = 12, Top = 56, Width = 200, ForeColor = Color.Gray }, "l_unlimited");
-            g4.Controls.AddRange(new Control[] { l3, nRetDaysNas, l4, nMaxNas, l5, nRetDaysLoc, l6, nMaxLoc, l7 });
+            Control lUnlimited = Tr(new Label { Left = 12, Top = 56, Width = 200, ForeColor = Color.Gray }, "l_unlimited");
+            g4.Controls.AddRange(new Control[] { lRetNas, nRetDaysNas, lMaxNas, nMaxNas, lRetLoc, nRetDaysLoc, lMaxLoc, nMaxLoc, lUnlimited });
 
             // ----- Boutons -----
             Button save = new Button { Left = 12, Top = y, Width = 130, Height = 34 };
