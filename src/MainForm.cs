@@ -90,7 +90,7 @@ namespace DBBackupManager
             Config.Load();
             // Any value other than en, including an empty setting, falls back to French.
             Lang.Cur = Config.Get("Language") == "en" ? "en" : "fr";
-            Text = "ValleLia & Backup  -  Peldetia Consulting";
+            Text = Config.Product + "  -  " + Config.Author;
             Width = 780; Height = 760;
             StartPosition = FormStartPosition.CenterScreen;
             Font = new Font("Segoe UI", 9F);
@@ -384,7 +384,7 @@ namespace DBBackupManager
             // The status comes from Scheduler.Exists rather than from Config, so it follows the
             // actual task and not the saved schedule type.
             lblSchedStatus.Text = Scheduler.Exists()
-                ? string.Format(Lang.S("st_active"), "ValleLia")
+                ? string.Format(Lang.S("st_active"), Config.TaskName)
                 : Lang.S("st_inactive");
         }
 
@@ -551,11 +551,11 @@ namespace DBBackupManager
 
         private void ShowAbout()
         {
-            string msg = "ValleLia & Backup  v1.0.0\r\n\r\n"
-                + "Auteur / Author : Peldetia Consulting\r\n"
+            string msg = Config.Product + "  v" + Config.Version + "\r\n\r\n"
+                + "Auteur / Author : " + Config.Author + "\r\n"
                 + "Site : https://www.datasync.example\r\n"
                 + "Plateforme : https://portal.datasync.example\r\n\r\n"
-                + "Copyright (c) 2026 Peldetia Consulting  -  Licence MIT\r\n\r\n"
+                + "Copyright (c) 2026 " + Config.Author + "  -  Licence MIT\r\n\r\n"
                 + Lang.S("about_open");
             // A Yes answer opens the site in the default handler. Any failure to start it is
             // ignored.

@@ -14,7 +14,7 @@ namespace DBBackupManager
     /// <summary>Creates / removes a Windows Task Scheduler task.</summary>
     static class Scheduler
     {
-        const string TaskName = "ValleLia";
+        const string TaskName = Config.TaskName;
 
         /// <summary>
         /// Reads standard output to the end, then standard error, and only then waits for the
