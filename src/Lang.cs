@@ -80,7 +80,6 @@ namespace DBBackupManager
             { "msg_saved", new[]{ "Parametres enregistres.", "Settings saved." } },
             { "msg_sched_on", new[]{ "Planification activee.", "Schedule enabled." } },
             { "msg_sched_off", new[]{ "Planification desactivee.", "Schedule disabled." } },
-            { "sync_soon", new[]{ "La synchronisation bidirectionnelle / temps reel arrive en Phase 2.", "Bidirectional / real-time sync is coming in Phase 2." } },
             { "run_manual", new[]{ "Lancement de la sauvegarde manuelle...", "Starting manual backup..." } },
             { "done", new[]{ ">> Termine.", ">> Done." } },
             { "failed", new[]{ ">> Echec (voir journal).", ">> Failed (see log)." } },
