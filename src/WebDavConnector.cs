@@ -73,7 +73,11 @@ namespace DBBackupManager
 
         public void Delete(string remoteName)
         {
-            using (Req(url + Uri.EscapeDataString(remoteName), "DELETE").GetResponse()) { }
+            HttpWebRequest r = Req(url + Uri.EscapeDataString(remoteName), "DELETE");
+            // An empty body, stated: without it, Mono now and then reports "Error writing headers"
+            // for a file that the server has deleted.
+            r.ContentLength = 0;
+            using (r.GetResponse()) { }
         }
     }
 }
